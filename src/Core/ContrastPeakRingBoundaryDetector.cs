@@ -35,8 +35,8 @@ public sealed class ContrastPeakRingBoundaryDetector : IRingBoundaryDetector
         var candidates = new List<RingBoundary>();
         for (var index = localContextSamples; index < singleSampleNoise.Count - localContextSamples; index++)
         {
-            // Only points no higher than both neighbours can be dips.
-            if (singleSampleNoise[index] > singleSampleNoise[index - 1] || singleSampleNoise[index] > singleSampleNoise[index + 1]) continue;
+            // Only points no higher than both neighbours, within the plateau tolerance, can be dips.
+            if (singleSampleNoise[index] - singleSampleNoise[index - 1] > 0.000001 || singleSampleNoise[index] - singleSampleNoise[index + 1] > 0.000001) continue;
             // A flat-bottomed dip is counted once, at the middle of its plateau.
             var centre = FindLocalMinimumCentre(singleSampleNoise, index); if (centre != index) continue;
             var before = singleSampleNoise.Skip(index - localContextSamples).Take(localContextSamples).Max();

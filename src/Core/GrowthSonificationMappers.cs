@@ -31,7 +31,7 @@ public sealed class GrowthMelodyMapper : ISonificationMapper
             var noteOffset = PentatonicIntervals[(index + (int)Math.Round(normalizedWidth * 3.0)) % PentatonicIntervals.Length];
 
             events.Add(new MusicalEvent(
-                Start: time,
+                StartSeconds: time,
                 DurationSeconds: duration,
                 FrequencyHz: MidiToFrequency(settings.RootMidiNote + noteOffset),
                 Amplitude: 0.38 + normalizedWidth * 0.22,
@@ -102,7 +102,7 @@ public sealed class GrowthPulseMapper : ISonificationMapper
             var interval = 0.24 + normalizedWidth * 0.56;
 
             events.Add(new MusicalEvent(
-                Start: time,
+                StartSeconds: time,
                 DurationSeconds: Math.Clamp(settings.PulseLengthSeconds, 0.08, 0.35),
                 FrequencyHz: 110,
                 Amplitude: 0.2 + normalizedWidth * 0.22,
@@ -150,13 +150,13 @@ public sealed class GrowthDroneMapper : ISonificationMapper
             new[]
             {
                 new MusicalEvent(
-                    Start: 0,
+                    StartSeconds: 0,
                     DurationSeconds: totalDuration,
                     FrequencyHz: frequency,
                     Amplitude: 0.28,
                     Tone: SynthTone.Pad),
                 new MusicalEvent(
-                    Start: 0.15,
+                    StartSeconds: 0.15,
                     DurationSeconds: totalDuration - 0.15,
                     FrequencyHz: frequency * 1.5,
                     Amplitude: 0.16,

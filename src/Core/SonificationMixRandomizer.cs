@@ -33,31 +33,31 @@ public static class SonificationMixRandomizer
             includeRhythm = true;
         }
 
-        // Upper bounds of Random.Next are exclusive. rhythmIntensity is 14..24 times 5, giving
-        // 70..120 in steps of 5. Volumes divided by 100 become fractions, for example 8..35 gives
+        // Upper bounds of Random.Next are exclusive. The tempo is 14..24 times 5, giving
+        // 70..120 in steps of 5. Lengths divided by 100 become seconds, for example 8..35 gives
         // 0.08..0.35.
         return new SonificationMixSettings(
-            rhythmIntensity: random.Next(14, 25) * 5,
-            rhythmEnabled: includeRhythm,
-            melodyIntensity: random.Next(70, 91),
-            melodyEnabled: includeMelody,
-            padIntensity: random.Next(35, 66),
-            padEnabled: includePad,
-            leafTexture: random.Next(25, 51),
-            growthMelodyEnabled: detailLayers[0],
-            growthMelodyVolume: random.Next(15, 36),
-            growthPulseEnabled: detailLayers[1],
-            growthPulseVolume: random.Next(15, 36),
-            growthDroneEnabled: detailLayers[2],
-            growthDroneVolume: random.Next(15, 36),
-            leafShimmerEnabled: detailLayers[3],
-            leafShimmerVolume: random.Next(15, 36),
-            rhythmVolume: random.Next(8, 36) / 100d,
-            melodyVolume: random.Next(5, 41) / 100d,
-            padVolume: random.Next(5, 51) / 100d,
-            leafTextureVolume: random.Next(15, 81) / 100d,
-            isSolo: false,
-            loopEnabled: false,
-            true);
+            TempoBpm: random.Next(14, 25) * 5,
+            MelodyEnabled: includeRhythm,
+            MelodyLevel: random.Next(70, 91),
+            PulseEnabled: includeMelody,
+            PulseLevel: random.Next(35, 66),
+            DroneEnabled: includePad,
+            DroneLevel: random.Next(25, 51),
+            CircularTextureEnabled: detailLayers[0],
+            CircularTextureLevel: random.Next(15, 36),
+            CompassGrowthEnabled: detailLayers[1],
+            CompassGrowthLevel: random.Next(15, 36),
+            CircularTimeLoopEnabled: detailLayers[2],
+            CircularTimeLoopLevel: random.Next(15, 36),
+            RingSpectrogramEnabled: detailLayers[3],
+            RingSpectrogramLevel: random.Next(15, 36),
+            PulseLengthSeconds: random.Next(8, 36) / 100d,
+            TextureAccentLengthSeconds: random.Next(5, 41) / 100d,
+            TimeLoopStepLengthSeconds: random.Next(5, 51) / 100d,
+            SpectrogramBandLengthSeconds: random.Next(15, 81) / 100d,
+            CircularTextureLoopEnabled: false,
+            CircularTimeLoopRepeatEnabled: false,
+            RingSpectrogramLoopEnabled: true);
     }
 }
