@@ -663,6 +663,6 @@ return new SoundLayer("Sound preview", events, voice);
 }
 }
 
-return new SoundLayer("Sound preview", this.CreateFallbackPreviewEvents(strategyName, this.CreateSonificationSettings()), voice);
+return new SoundLayer("Sound preview", CreateFallbackPreviewEvents(strategyName, this.CreateSonificationSettings()), voice);
 }
 }

@@ -201,6 +201,33 @@ public partial class MainWindow
         Top = placement.Top;
     }
 
+#nullable disable
+    // The controls that InitializeComponent creates.
+    private Button PlayTreeMusicButton, ExportSongButton, ExportVideoButton, RandomizeSonificationButton;
+    private Button MelodyPreviewButton, PulsePreviewButton, DronePreviewButton, CircularTexturePreviewButton,
+        CompassGrowthPreviewButton, CircularTimeLoopPreviewButton, RingSpectrogramPreviewButton;
+    private ProgressBar PlaybackProgressBar;
+    private Border PlaybackProgressPanel;
+    private Image SourceImage;
+    private Ellipse GrowthDronePlaybackGlow, WoodBoundary, RadialEndpointMarker, PithMarker, PlaybackMarker, CircularTimeLoopPlaybackMarker;
+    private System.Windows.Shapes.Path WoodRegionTopResizeHandle, WoodRegionLeftResizeHandle, WoodRegionBottomResizeHandle, WoodRegionRightResizeHandle;
+    private Line RadialLine;
+    private Canvas ImageCanvas, RingBoundaryCanvas, TextureAccentCanvas, CompassPlaybackCanvas, SpectrogramPlaybackCanvas;
+    private ScrollViewer ImageScrollViewer;
+    private TextBlock PlaybackPositionText, EmptyImageMessage, AngleText, BoundaryText, StatusText, TempoText;
+    private TextBlock MelodyLevelText, PulseLevelText, PulseLengthText, DroneLevelText, CircularTextureLevelText,
+        CircularTextureLengthText, CompassGrowthLevelText, CircularTimeLoopLevelText, CircularTimeLoopLengthText,
+        RingSpectrogramLevelText, RingSpectrogramLengthText;
+    private Slider AngleSlider, TempoSlider, MelodyVolumeSlider, PulseVolumeSlider, PulseLengthSlider, DroneVolumeSlider,
+        CircularTextureVolumeSlider, CircularTextureLengthSlider, CompassGrowthVolumeSlider, CircularTimeLoopVolumeSlider,
+        CircularTimeLoopLengthSlider, RingSpectrogramVolumeSlider, RingSpectrogramLengthSlider;
+    private CheckBox MelodyCheckBox, PulseCheckBox, DroneCheckBox, CircularTextureCheckBox, CircularTextureLoopCheckBox,
+        CompassGrowthCheckBox, CircularTimeLoopCheckBox, CircularTimeLoopRepeatCheckBox, RingSpectrogramCheckBox,
+        RingSpectrogramLoopCheckBox;
+    private ComboBox MelodyPresetComboBox, PulsePresetComboBox, DronePresetComboBox, CircularTexturePresetComboBox,
+        CompassGrowthPresetComboBox, CircularTimeLoopPresetComboBox, RingSpectrogramPresetComboBox;
+#nullable restore
+
     public void InitializeComponent()
     {
         Loaded += Window_Loaded;
@@ -561,10 +588,4 @@ public partial class MainWindow
             Margin = new Thickness(0, 6, 0, 0),
         };
     }
-
-    private sealed partial record PlaybackMarkerSegment(
-        double StartSeconds,
-        double EndSeconds,
-        double StartDistancePixels,
-        double EndDistancePixels);
 }

@@ -385,7 +385,7 @@ public partial class MainWindow : Window
             // replaces any earlier temporary preset for this strategy, so each strategy holds at
             // most one.
             var presetName = string.IsNullOrWhiteSpace(window.PresetName) ? selectedPreset.Name : window.PresetName;
-            var temporaryPreset = new SoundPreset(strategyName, presetName, window.Voice, isBuiltIn: false);
+            var temporaryPreset = new SoundPreset(strategyName, presetName, window.Voice, IsBuiltIn: false);
             temporarySoundPresets.RemoveAll(candidate => candidate.StrategyName == strategyName);
             temporarySoundPresets.Add(temporaryPreset);
             RefreshSoundPresetComboBox(strategyName, null, temporaryPreset);
@@ -401,7 +401,7 @@ public partial class MainWindow : Window
         if (existing != null)
             return existing;
 
-        var preset = new SoundPreset(strategyName, presetName, voice, isBuiltIn: false);
+        var preset = new SoundPreset(strategyName, presetName, voice, IsBuiltIn: false);
         customSoundPresets.Add(preset);
         return preset;
     }

@@ -89,7 +89,7 @@ public partial class SoundSettingsWindow
     /// </summary>
     private SoundVoice CreateVoice()
     {
-        var source = SourceComboBox.SelectedIndex == 1 ? SoundSourceKind.Sample : SoundSourceKind.Synthesizer;
+        var source = SourceComboBox.SelectedIndex == 1 ? SoundSourceKind.Sample : SoundSourceKind.Synth;
         if (source == SoundSourceKind.Sample && string.IsNullOrWhiteSpace(samplePath))
             throw new InvalidOperationException("Import a WAV sample before choosing the sample source.");
         // With no voice selected the synth voice falls back to FeltMallet.
