@@ -278,7 +278,7 @@ public partial class MainWindow
         toolbar.Children.Add(PlaybackProgressPanel);
 
         SourceImage = new Image { Stretch = Stretch.None };
-        GrowthDronePlaybackGlow = new Ellipse { IsHitTestVisible = false };
+        GrowthDronePlaybackGlow = new Ellipse { Stroke = Brushes.Orange, IsHitTestVisible = false };
         WoodBoundary = new Ellipse { Stroke = Brushes.Gold };
         WoodBoundary.MouseLeftButtonDown += WoodBoundary_MouseLeftButtonDown;
         WoodRegionTopResizeHandle = CreateWoodRegionResizeHandle();
@@ -348,7 +348,7 @@ public partial class MainWindow
         var resetEstimateButton = new Button { Content = "Reset estimate", Margin = new Thickness(0, 0, 0, 4) };
         resetEstimateButton.Click += ResetEstimate_Click;
         AngleText = new TextBlock();
-        AngleSlider = new Slider();
+        AngleSlider = new Slider { Minimum = 0, Maximum = 360 };
         AngleSlider.ValueChanged += AngleSlider_ValueChanged;
         AngleSlider.PreviewMouseLeftButtonDown += AngleSlider_PreviewMouseLeftButtonDown;
         AngleSlider.PreviewMouseLeftButtonUp += AngleSlider_PreviewMouseLeftButtonUp;
@@ -363,11 +363,11 @@ public partial class MainWindow
         sidePanel.Children.Add(RandomizeSonificationButton);
 
         MelodyCheckBox = new CheckBox { Content = "Melody" };
-        var melodyAdvancedButton = CreateAdvancedSoundButton();
-        MelodyPreviewButton = CreatePreviewStrategyButton();
-        MelodyPresetComboBox = CreateSoundPresetComboBox();
+        var melodyAdvancedButton = CreateAdvancedSoundButton("Growth melody");
+        MelodyPreviewButton = CreatePreviewStrategyButton("Growth melody");
+        MelodyPresetComboBox = CreateSoundPresetComboBox("Growth melody");
         MelodyLevelText = new TextBlock();
-        MelodyVolumeSlider = CreateSoundSettingSlider();
+        MelodyVolumeSlider = CreateSoundSettingSlider("Growth melody", 0, 100);
         sidePanel.Children.Add(CreateStrategyGroup(
             MelodyCheckBox,
             CreateButtonRow(melodyAdvancedButton, MelodyPreviewButton),
@@ -376,13 +376,13 @@ public partial class MainWindow
             MelodyVolumeSlider));
 
         PulseCheckBox = new CheckBox { Content = "Pulse" };
-        var pulseAdvancedButton = CreateAdvancedSoundButton();
-        PulsePreviewButton = CreatePreviewStrategyButton();
-        PulsePresetComboBox = CreateSoundPresetComboBox();
+        var pulseAdvancedButton = CreateAdvancedSoundButton("Growth pulse");
+        PulsePreviewButton = CreatePreviewStrategyButton("Growth pulse");
+        PulsePresetComboBox = CreateSoundPresetComboBox("Growth pulse");
         PulseLevelText = new TextBlock();
-        PulseVolumeSlider = CreateSoundSettingSlider();
+        PulseVolumeSlider = CreateSoundSettingSlider("Growth pulse", 0, 100);
         PulseLengthText = new TextBlock();
-        PulseLengthSlider = CreateSoundSettingSlider();
+        PulseLengthSlider = CreateSoundSettingSlider("Growth pulse", 80, 350);
         sidePanel.Children.Add(CreateStrategyGroup(
             PulseCheckBox,
             CreateButtonRow(pulseAdvancedButton, PulsePreviewButton),
@@ -393,11 +393,11 @@ public partial class MainWindow
             PulseLengthSlider));
 
         DroneCheckBox = new CheckBox { Content = "Drone" };
-        var droneAdvancedButton = CreateAdvancedSoundButton();
-        DronePreviewButton = CreatePreviewStrategyButton();
-        DronePresetComboBox = CreateSoundPresetComboBox();
+        var droneAdvancedButton = CreateAdvancedSoundButton("Growth drone");
+        DronePreviewButton = CreatePreviewStrategyButton("Growth drone");
+        DronePresetComboBox = CreateSoundPresetComboBox("Growth drone");
         DroneLevelText = new TextBlock();
-        DroneVolumeSlider = CreateSoundSettingSlider();
+        DroneVolumeSlider = CreateSoundSettingSlider("Growth drone", 0, 100);
         sidePanel.Children.Add(CreateStrategyGroup(
             DroneCheckBox,
             CreateButtonRow(droneAdvancedButton, DronePreviewButton),
@@ -406,13 +406,13 @@ public partial class MainWindow
             DroneVolumeSlider));
 
         CircularTextureCheckBox = new CheckBox { Content = "Circular texture" };
-        var circularTextureAdvancedButton = CreateAdvancedSoundButton();
-        CircularTexturePreviewButton = CreatePreviewStrategyButton();
-        CircularTexturePresetComboBox = CreateSoundPresetComboBox();
+        var circularTextureAdvancedButton = CreateAdvancedSoundButton("Circular texture");
+        CircularTexturePreviewButton = CreatePreviewStrategyButton("Circular texture");
+        CircularTexturePresetComboBox = CreateSoundPresetComboBox("Circular texture");
         CircularTextureLevelText = new TextBlock();
-        CircularTextureVolumeSlider = CreateSoundSettingSlider();
+        CircularTextureVolumeSlider = CreateSoundSettingSlider("Circular texture", 0, 100);
         CircularTextureLengthText = new TextBlock();
-        CircularTextureLengthSlider = CreateSoundSettingSlider();
+        CircularTextureLengthSlider = CreateSoundSettingSlider("Circular texture", 50, 400);
         CircularTextureLoopCheckBox = new CheckBox { Content = "Loop" };
         sidePanel.Children.Add(CreateStrategyGroup(
             CircularTextureCheckBox,
@@ -425,11 +425,11 @@ public partial class MainWindow
             CircularTextureLoopCheckBox));
 
         CompassGrowthCheckBox = new CheckBox { Content = "Compass growth" };
-        var compassGrowthAdvancedButton = CreateAdvancedSoundButton();
-        CompassGrowthPreviewButton = CreatePreviewStrategyButton();
-        CompassGrowthPresetComboBox = CreateSoundPresetComboBox();
+        var compassGrowthAdvancedButton = CreateAdvancedSoundButton("Compass growth");
+        CompassGrowthPreviewButton = CreatePreviewStrategyButton("Compass growth");
+        CompassGrowthPresetComboBox = CreateSoundPresetComboBox("Compass growth");
         CompassGrowthLevelText = new TextBlock();
-        CompassGrowthVolumeSlider = CreateSoundSettingSlider();
+        CompassGrowthVolumeSlider = CreateSoundSettingSlider("Compass growth", 0, 100);
         sidePanel.Children.Add(CreateStrategyGroup(
             CompassGrowthCheckBox,
             CreateButtonRow(compassGrowthAdvancedButton, CompassGrowthPreviewButton),
@@ -438,13 +438,13 @@ public partial class MainWindow
             CompassGrowthVolumeSlider));
 
         CircularTimeLoopCheckBox = new CheckBox { Content = "Circular time loop" };
-        var circularTimeLoopAdvancedButton = CreateAdvancedSoundButton();
-        CircularTimeLoopPreviewButton = CreatePreviewStrategyButton();
-        CircularTimeLoopPresetComboBox = CreateSoundPresetComboBox();
+        var circularTimeLoopAdvancedButton = CreateAdvancedSoundButton("Circular time loop");
+        CircularTimeLoopPreviewButton = CreatePreviewStrategyButton("Circular time loop");
+        CircularTimeLoopPresetComboBox = CreateSoundPresetComboBox("Circular time loop");
         CircularTimeLoopLevelText = new TextBlock();
-        CircularTimeLoopVolumeSlider = CreateSoundSettingSlider();
+        CircularTimeLoopVolumeSlider = CreateSoundSettingSlider("Circular time loop", 0, 100);
         CircularTimeLoopLengthText = new TextBlock();
-        CircularTimeLoopLengthSlider = CreateSoundSettingSlider();
+        CircularTimeLoopLengthSlider = CreateSoundSettingSlider("Circular time loop", 50, 500);
         CircularTimeLoopRepeatCheckBox = new CheckBox { Content = "Repeat" };
         sidePanel.Children.Add(CreateStrategyGroup(
             CircularTimeLoopCheckBox,
@@ -457,13 +457,13 @@ public partial class MainWindow
             CircularTimeLoopRepeatCheckBox));
 
         RingSpectrogramCheckBox = new CheckBox { Content = "Ring spectrogram" };
-        var ringSpectrogramAdvancedButton = CreateAdvancedSoundButton();
-        RingSpectrogramPreviewButton = CreatePreviewStrategyButton();
-        RingSpectrogramPresetComboBox = CreateSoundPresetComboBox();
+        var ringSpectrogramAdvancedButton = CreateAdvancedSoundButton("Ring spectrogram");
+        RingSpectrogramPreviewButton = CreatePreviewStrategyButton("Ring spectrogram");
+        RingSpectrogramPresetComboBox = CreateSoundPresetComboBox("Ring spectrogram");
         RingSpectrogramLevelText = new TextBlock();
-        RingSpectrogramVolumeSlider = CreateSoundSettingSlider();
+        RingSpectrogramVolumeSlider = CreateSoundSettingSlider("Ring spectrogram", 0, 100);
         RingSpectrogramLengthText = new TextBlock();
-        RingSpectrogramLengthSlider = CreateSoundSettingSlider();
+        RingSpectrogramLengthSlider = CreateSoundSettingSlider("Ring spectrogram", 150, 800);
         RingSpectrogramLoopCheckBox = new CheckBox { Content = "Loop" };
         sidePanel.Children.Add(CreateStrategyGroup(
             RingSpectrogramCheckBox,
@@ -476,7 +476,7 @@ public partial class MainWindow
             RingSpectrogramLoopCheckBox));
 
         TempoText = new TextBlock { Margin = new Thickness(0, 6, 0, 0) };
-        TempoSlider = new Slider();
+        TempoSlider = new Slider { Minimum = 40, Maximum = 200 };
         TempoSlider.ValueChanged += SoundSettingSlider_ValueChanged;
         sidePanel.Children.Add(TempoText);
         sidePanel.Children.Add(TempoSlider);
@@ -512,6 +512,7 @@ public partial class MainWindow
         root.Children.Add(StatusText);
 
         Content = root;
+        RestoreMixSettings(SonificationMixSettings.Default);
     }
 
     /// <summary>
@@ -528,30 +529,33 @@ public partial class MainWindow
         };
     }
 
-    private Button CreateAdvancedSoundButton()
+    /// <summary>
+    /// The handlers find a control's strategy by the name in its Tag.
+    /// </summary>
+    private Button CreateAdvancedSoundButton(string strategyName)
     {
-        var button = new Button { Content = "Advanced...", Margin = new Thickness(0, 0, 6, 0) };
+        var button = new Button { Content = "Advanced...", Margin = new Thickness(0, 0, 6, 0), Tag = strategyName };
         button.Click += AdvancedSound_Click;
         return button;
     }
 
-    private Button CreatePreviewStrategyButton()
+    private Button CreatePreviewStrategyButton(string strategyName)
     {
-        var button = new Button { Content = "Preview" };
+        var button = new Button { Content = "Preview", Tag = strategyName };
         button.Click += PreviewStrategy_Click;
         return button;
     }
 
-    private ComboBox CreateSoundPresetComboBox()
+    private ComboBox CreateSoundPresetComboBox(string strategyName)
     {
-        var comboBox = new ComboBox { Margin = new Thickness(0, 4, 0, 0) };
+        var comboBox = new ComboBox { Margin = new Thickness(0, 4, 0, 0), Tag = strategyName, DisplayMemberPath = nameof(SoundPreset.Name) };
         comboBox.SelectionChanged += SoundPreset_SelectionChanged;
         return comboBox;
     }
 
-    private Slider CreateSoundSettingSlider()
+    private Slider CreateSoundSettingSlider(string strategyName, double minimum, double maximum)
     {
-        var slider = new Slider();
+        var slider = new Slider { Tag = strategyName, Minimum = minimum, Maximum = maximum };
         slider.ValueChanged += SoundSettingSlider_ValueChanged;
         slider.PreviewMouseLeftButtonUp += SoundSettingSlider_PreviewMouseLeftButtonUp;
         slider.KeyUp += SoundSettingSlider_KeyUp;
