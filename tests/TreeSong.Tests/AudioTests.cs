@@ -3,12 +3,8 @@ using TreeSong.Core;
 
 namespace TreeSong.Tests;
 
-public class AudioTests : IDisposable
+public class AudioTests : TemporaryFolderTest
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("treesong-audio-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, recursive: true);
-
     [Fact]
     public void MappedLayersRenderToSoundThatExportsAsWav()
     {

@@ -3,12 +3,8 @@ using TreeSong.Core;
 
 namespace TreeSong.Tests;
 
-public class Mp4VideoEncoderTests : IDisposable
+public class Mp4VideoEncoderTests : TemporaryFolderTest
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("treesong-video-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, recursive: true);
-
     [Fact]
     public async Task OddSizedFramesAndAWavEncodeToH264AndAac()
     {

@@ -3,12 +3,8 @@ using TreeSong.Core;
 
 namespace TreeSong.Tests;
 
-public class StoreTests : IDisposable
+public class StoreTests : TemporaryFolderTest
 {
-    private readonly string folder = Directory.CreateTempSubdirectory("treesong-stores-").FullName;
-
-    public void Dispose() => Directory.Delete(folder, recursive: true);
-
     [Fact]
     public void ASavedProjectOpensWithFullPathsAndItsOwnCopies()
     {
