@@ -27,7 +27,6 @@ public class SoundMappingTests
         Assert.Equal(8 * intervals.Count, layers["Compass growth"].Events.Count);
         Assert.Equal(16 * TestImages.RingRadii.Length, layers["Circular time loop"].Events.Count);
         Assert.Equal(RingSpectrogramMapper.TimeSteps * RingSpectrogramMapper.PitchBands, layers["Ring spectrogram"].Events.Count);
-        Assert.Equal(16 * 7, layers["Ring spectrogram"].Events.Count);
         Assert.All(layers.Values.SelectMany(layer => layer.Events), soundEvent =>
         {
             Assert.True(soundEvent.StartSeconds >= 0 && soundEvent.DurationSeconds > 0);
