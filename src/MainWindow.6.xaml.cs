@@ -265,7 +265,7 @@ public partial class MainWindow
         ExportSongButton.Click += ExportSong_Click;
         ExportVideoButton = new Button { Content = "Export video...", Margin = new Thickness(0, 0, 6, 0) };
         ExportVideoButton.Click += ExportVideo_Click;
-        PlaybackProgressBar = new ProgressBar { Width = 200d, Height = 12d, VerticalAlignment = VerticalAlignment.Center };
+        PlaybackProgressBar = new ProgressBar { Maximum = 1, Width = 200d, Height = 12d, VerticalAlignment = VerticalAlignment.Center };
         PlaybackPositionText = new TextBlock { Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         var playbackProgressContent = new StackPanel { Orientation = Orientation.Horizontal };
         playbackProgressContent.Children.Add(PlaybackProgressBar);
@@ -277,8 +277,8 @@ public partial class MainWindow
         toolbar.Children.Add(ExportVideoButton);
         toolbar.Children.Add(PlaybackProgressPanel);
 
-        SourceImage = new Image { Stretch = Stretch.None };
-        GrowthDronePlaybackGlow = new Ellipse { Stroke = Brushes.Orange, IsHitTestVisible = false };
+        SourceImage = new Image { Stretch = Stretch.Fill };
+        GrowthDronePlaybackGlow = new Ellipse { Stroke = Brushes.Orange, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
         WoodBoundary = new Ellipse { Stroke = Brushes.Gold };
         WoodBoundary.MouseLeftButtonDown += WoodBoundary_MouseLeftButtonDown;
         WoodRegionTopResizeHandle = CreateWoodRegionResizeHandle();
@@ -296,10 +296,10 @@ public partial class MainWindow
         CompassPlaybackCanvas = new Canvas { IsHitTestVisible = false };
         SpectrogramPlaybackCanvas = new Canvas { IsHitTestVisible = false };
         PithMarker = new Ellipse { Fill = Brushes.OrangeRed };
-        PlaybackMarker = new Ellipse { Fill = Brushes.White, IsHitTestVisible = false };
-        CircularTimeLoopPlaybackMarker = new Ellipse { Fill = Brushes.White, IsHitTestVisible = false };
+        PlaybackMarker = new Ellipse { Fill = Brushes.White, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+        CircularTimeLoopPlaybackMarker = new Ellipse { Fill = Brushes.White, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
 
-        ImageCanvas = new Canvas { Background = Brushes.Transparent };
+        ImageCanvas = new Canvas { Background = Brushes.Transparent, ClipToBounds = true };
         ImageCanvas.MouseLeftButtonDown += ImageCanvas_MouseLeftButtonDown;
         ImageCanvas.MouseMove += ImageCanvas_MouseMove;
         ImageCanvas.MouseLeftButtonUp += ImageCanvas_MouseLeftButtonUp;
