@@ -181,12 +181,11 @@ public partial class MainWindow : Window
             .FirstOrDefault(layer => layer.Name == ringSpectrogramMapper.Name);
 
         if (spectrogramLayer is not null
-            && spectrogramLayer.Events.Count >= 7
+            && spectrogramLayer.Events.Count > 7
             && spectrogramLayer.Events.Count % 7 == 0)
         {
             // Events are grouped in blocks of seven, so the gap between the first two blocks is
-            // the step. The guard above ensures index 7 exists; with exactly seven events this
-            // index is out of range.
+            // the step. The guard above ensures a second block, so index 7 exists.
             var stepSeconds = spectrogramLayer.Events[7].StartSeconds
                 - spectrogramLayer.Events[0].StartSeconds;
             // Each block of seven becomes one spoke, and the spokes turn a full circle every 16
@@ -236,14 +235,14 @@ public partial class MainWindow : Window
     private void UpdatePlaybackMarker(double elapsedSeconds)
     {
         if (playbackMarkerTimeline.Count == 0
+            || elapsedSeconds < playbackMarkerTimeline[0].StartSeconds
             || elapsedSeconds > playbackMarkerTimeline[^1].EndSeconds)
         {
             PlaybackMarker.Visibility = Visibility.Collapsed;
             return;
         }
 
-        // This is the latest segment that has already started. Last throws if elapsed time is
-        // before the first segment, and the guard above doesn't rule that out.
+        // This is the latest segment that has already started; the guard above ensures one has.
         var segment = playbackMarkerTimeline.Last(segment =>
             elapsedSeconds >= segment.StartSeconds);
         // The clamp keeps the marker within its segment during gaps between events. A zero-length

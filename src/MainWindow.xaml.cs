@@ -394,15 +394,15 @@ public partial class MainWindow : Window
 
     private SoundPreset SaveCustomPreset(string strategyName, string presetName, SoundVoice voice)
     {
-        // A preset with the same strategy and name is returned unchanged, so the voice just edited
-        // is not stored under that name. This also keeps names unique.
-        var existing = customSoundPresets.FirstOrDefault(candidate =>
+        // A preset with the same strategy and name is replaced in its place by the voice just
+        // edited. This also keeps names unique.
+        var existingIndex = customSoundPresets.FindIndex(candidate =>
             candidate.StrategyName == strategyName && candidate.Name == presetName);
-        if (existing != null)
-            return existing;
-
         var preset = new SoundPreset(strategyName, presetName, voice, IsBuiltIn: false);
-        customSoundPresets.Add(preset);
+        if (existingIndex >= 0)
+            customSoundPresets[existingIndex] = preset;
+        else
+            customSoundPresets.Add(preset);
         return preset;
     }
 

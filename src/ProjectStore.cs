@@ -36,6 +36,10 @@ internal sealed class ProjectStore
         // several presets is copied only once. Keys ignore case, matching the other path checks
         // here.
         var projectSamples = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        // Samples already in this folder are taken first, so a new sample never gets their names.
+        foreach (ProjectSoundPreset preset in project.SoundPresets.Where(preset =>
+            !string.IsNullOrWhiteSpace(preset.Voice.SamplePath) && IsInsideDirectory(preset.Voice.SamplePath, sampleDirectory)))
+            CopyVoiceSample(preset.Voice, sampleDirectory, projectSamples);
         ProjectSoundPreset[] soundPresets = project.SoundPresets
             .Select(preset => preset with { Voice = CopyVoiceSample(preset.Voice, sampleDirectory, projectSamples) })
             .ToArray();
@@ -86,10 +90,13 @@ internal sealed class ProjectStore
             // A sample already inside this project's samples folder keeps its name when saved
             // again. Any other sample gets a two-digit order prefix, such as "01-kick.wav" then
             // "02-kick.wav", so two files with the same name from different folders do not
-            // overwrite each other.
+            // overwrite each other. A number whose name a sample here already holds is passed over.
             string fileName = IsInsideDirectory(voice.SamplePath, sampleDirectory)
                 ? Path.GetFileName(voice.SamplePath)
                 : $"{projectSamples.Count + 1:D2}-{Path.GetFileName(voice.SamplePath)}";
+            for (int number = projectSamples.Count + 2;
+                projectSamples.Values.Contains(Path.Combine("samples", fileName), StringComparer.OrdinalIgnoreCase); number++)
+                fileName = $"{number:D2}-{Path.GetFileName(voice.SamplePath)}";
             projectRelativePath = Path.Combine("samples", fileName);
             string destinationPath = Path.Combine(Path.GetDirectoryName(sampleDirectory)!, projectRelativePath);
             if (!PathsReferToSameFile(voice.SamplePath, destinationPath))

@@ -40,6 +40,17 @@ public class StoreTests : TemporaryFolderTest
         // Saving the opened project again keeps its own sample's name.
         store.Save(projectDirectory, loaded.ImageFileName, loaded);
         Assert.Equal(storedSample, store.Load(Path.Combine(projectDirectory, ProjectStore.ManifestFileName)).SoundPresets[1].Voice.SamplePath);
+
+        // A new sample of the same name, listed first, doesn't overwrite the stored one.
+        var otherSamplePath = Path.Combine(Directory.CreateDirectory(Path.Combine(folder, "other")).FullName, "knock.wav");
+        File.WriteAllBytes(otherSamplePath, [7, 8, 9]);
+        store.Save(projectDirectory, loaded.ImageFileName, loaded with
+        {
+            SoundPresets = [new ProjectSoundPreset("Growth melody", "Other knock", sampleVoice with { SamplePath = otherSamplePath }), .. loaded.SoundPresets]
+        });
+        var resaved = store.Load(Path.Combine(projectDirectory, ProjectStore.ManifestFileName));
+        Assert.Equal([7, 8, 9], File.ReadAllBytes(resaved.SoundPresets[0].Voice.SamplePath));
+        Assert.Equal([4, 5, 6], File.ReadAllBytes(resaved.SoundPresets[2].Voice.SamplePath));
     }
 
     [Fact]
