@@ -11,7 +11,9 @@ public static class SonificationMixRandomizer
 
         var detailLayers = new bool[4];
 
-        for (var index = 0; index < random.Next(0, 3); index++)
+        var detailLayerCount = random.Next(0, 3);
+
+        for (var index = 0; index < detailLayerCount; index++)
         {
             var availableIndexes = Enumerable
                 .Range(0, detailLayers.Length)
