@@ -1,34 +1,5 @@
-using Microsoft.Extensions.Configuration;
-using Microsoft.Win32;
-using NAudio.Dsp;
-using NAudio.Wave;
-using System.Buffers.Binary;
-using System.Buffers;
-using System.IO;
-using System.Numerics;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Threading.Channels;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
-using MediaBrush = System.Windows.Media.Brush;
-using MediaBrushes = System.Windows.Media.Brushes;
-using MediaColor = System.Windows.Media.Color;
-using MediaColors = System.Windows.Media.Colors;
-using MediaPoint = System.Windows.Point;
-using MediaRectangle = System.Windows.Shapes.Rectangle;
-using ComplexSample = NAudio.Dsp.Complex;
-using DrawingColor = System.Windows.Media.Color;
-using BitmapPalette = System.Windows.Media.Imaging.BitmapPalette;
-using System.Windows.Threading;
-using WinMessageBox = System.Windows.MessageBox;
-using WinMessageBoxButton = System.Windows.MessageBoxButton;
-using WinMessageBoxImage = System.Windows.MessageBoxImage;
 
 namespace TreeSong;
 

@@ -3,14 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using NAudio.Wave;
-using Microsoft.Extensions.Configuration;
-using Microsoft.Win32;
-
-
-using System.IO;
-using System.Runtime.CompilerServices;
-using System.Text.Json;
 using TreeSong.Core;
 
 namespace TreeSong;

@@ -1,8 +1,6 @@
 using TreeSong.Core;
-using Microsoft.Win32;
 using System;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -1,8 +1,6 @@
 using Microsoft.Win32;
-using System.Buffers;
 using System.Diagnostics;
 using System.IO;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
