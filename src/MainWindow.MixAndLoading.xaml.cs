@@ -127,9 +127,9 @@ public partial class MainWindow
             return;
         }
 
-        var melodyEvents = layers.Where(
+        var growthLayers = layers.Where(
             layer => layer.Layer.Name == melodyMapper.Name || layer.Layer.Name == pulseMapper.Name);
-        var melodyDuration = melodyEvents.SelectMany(layer => layer.Layer.Events)
+        var melodyDuration = growthLayers.SelectMany(layer => layer.Layer.Events)
             .Select(soundEvent => soundEvent.StartSeconds + soundEvent.DurationSeconds)
             .DefaultIfEmpty(0.0)
             .Max();

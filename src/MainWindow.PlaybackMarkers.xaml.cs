@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     /// showing data from the previous mix.
     /// </summary>
     private void PreparePlaybackMarkerTimeline(
-        IReadOnlyList<(SoundLayer Layer, double Opacity)> layers)
+        IReadOnlyList<(SoundLayer Layer, double Gain)> layers)
     {
         playbackMarkerTimeline = [];
         circularPlaybackTimeline = [];
@@ -277,10 +277,10 @@ public partial class MainWindow : Window
             1);
         // Each ring block sweeps one full turn from angle 0 over its duration.
         var angleRadians = 2 * Math.PI * fractionComplete;
-        var cardinalBoundaryPixels = woodRegion.DistanceToBoundary(pith, angleRadians);
-        var clockDistancePixels = cardinalBoundaryPixels * segment.FractionToBoundary;
-        var x = pith.X + Math.Cos(angleRadians) * clockDistancePixels;
-        var y = pith.Y + Math.Sin(angleRadians) * clockDistancePixels;
+        var boundaryDistancePixels = woodRegion.DistanceToBoundary(pith, angleRadians);
+        var distancePixels = boundaryDistancePixels * segment.FractionToBoundary;
+        var x = pith.X + Math.Cos(angleRadians) * distancePixels;
+        var y = pith.Y + Math.Sin(angleRadians) * distancePixels;
 
         Canvas.SetLeft(CircularTimeLoopPlaybackMarker, x - CircularTimeLoopPlaybackMarker.Width / 2);
         Canvas.SetTop(CircularTimeLoopPlaybackMarker, y - CircularTimeLoopPlaybackMarker.Height / 2);
@@ -308,10 +308,10 @@ public partial class MainWindow : Window
         {
             var fractionComplete = (elapsedSeconds - accent.StartSeconds)
                 / (accent.EndSeconds - accent.StartSeconds);
-            var cardinalBoundaryPixels = woodRegion.DistanceToBoundary(
+            var boundaryDistancePixels = woodRegion.DistanceToBoundary(
                 pith,
                 accent.AngleRadians);
-            var distancePixels = cardinalBoundaryPixels * accent.FractionToBoundary;
+            var distancePixels = boundaryDistancePixels * accent.FractionToBoundary;
             // An accent grows from 10 to 16 px and fades from 0.9 to 0.35 opacity over its window.
             var diameter = (10 + 6 * fractionComplete) * displayScale;
             var marker = new Ellipse

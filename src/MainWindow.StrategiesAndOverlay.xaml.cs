@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         BoundaryText.Text = $"Detected ring boundaries: {analysis.Boundaries.Count}";
     }
 
-    private void StartPlaybackMarker(IReadOnlyList<(SoundLayer Layer, double StartSeconds)> layers)
+    private void StartPlaybackMarker(IReadOnlyList<(SoundLayer Layer, double Gain)> layers)
     {
         PreparePlaybackMarkerTimeline(layers);
         // The timer is started only if at least one timeline has content; with nothing to show,

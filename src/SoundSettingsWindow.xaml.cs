@@ -183,10 +183,10 @@ public partial class SoundSettingsWindow
             var voice = CreateVoice();
             // Three short plucks at 0, 0.34 and 0.68 seconds give the voice a brief rising phrase
             // to be heard on.
-            var sample = new SoundLayer("Sound preview", [
+            var previewLayer = new SoundLayer("Sound preview", [
                 new MusicalEvent(0, 0.32, 220, 0.55, SynthTone.Pluck), new MusicalEvent(0.34, 0.32, 277.18, 0.50, SynthTone.Pluck),
                 new MusicalEvent(0.68, 0.50, 329.63, 0.48, SynthTone.Pluck)], voice);
-            previewPlayer.Play(previewRenderer.Render(new[] { (sample, 1.0) }));
+            previewPlayer.Play(previewRenderer.Render(new[] { (previewLayer, 1.0) }));
         }
         catch (Exception) when (!showErrors)
         {

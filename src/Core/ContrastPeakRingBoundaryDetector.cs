@@ -18,32 +18,32 @@ public sealed class ContrastPeakRingBoundaryDetector : IRingBoundaryDetector
         // samples on each side; a 600-sample profile gives 50.
         var backgroundRadius = Math.Clamp(sample.LuminanceValues.Count / 12, 12, 80);
         var background = Smooth(sample.LuminanceValues, backgroundRadius);
-        var singleSampleNoise = Smooth(sample.LuminanceValues.Select((value, index) => value - background[index]).ToArray(), 2);
+        var smoothedLuminance = Smooth(sample.LuminanceValues.Select((value, index) => value - background[index]).ToArray(), 2);
         // Fewer than 12 samples cannot fill the context windows, so no boundaries are reported.
-        if (singleSampleNoise.Count < 12)
-            return new RingAnalysis(sample, singleSampleNoise, Array.Empty<RingBoundary>());
+        if (smoothedLuminance.Count < 12)
+            return new RingAnalysis(sample, smoothedLuminance, Array.Empty<RingBoundary>());
 
-        var difference = new double[singleSampleNoise.Count - 1];
-        for (var i = 0; i < difference.Length; i++) difference[i] = singleSampleNoise[i + 1] - singleSampleNoise[i];
+        var difference = new double[smoothedLuminance.Count - 1];
+        for (var i = 0; i < difference.Length; i++) difference[i] = smoothedLuminance[i + 1] - smoothedLuminance[i];
         var magnitudes = difference.Select(Math.Abs).ToArray();
         var median = Median(magnitudes);
         var mad = Median(magnitudes.Select(value => Math.Abs(value - median)).ToArray());
         // Median plus MAD of step-to-step changes estimates ordinary texture, clamped to
         // 0.006–0.015. Spacing is 1% of the profile, never under four samples.
-        var noiseThreshold = Math.Clamp(median + mad, 0.006, 0.015); var minimumSpacing = Math.Max(4, singleSampleNoise.Count / 100);
-        var localContextSamples = Math.Clamp(singleSampleNoise.Count / 40, 8, 18);
+        var noiseThreshold = Math.Clamp(median + mad, 0.006, 0.015); var minimumSpacing = Math.Max(4, smoothedLuminance.Count / 100);
+        var localContextSamples = Math.Clamp(smoothedLuminance.Count / 40, 8, 18);
         var candidates = new List<RingBoundary>();
-        for (var index = localContextSamples; index < singleSampleNoise.Count - localContextSamples; index++)
+        for (var index = localContextSamples; index < smoothedLuminance.Count - localContextSamples; index++)
         {
             // Only points no higher than both neighbours, within the plateau tolerance, can be dips.
-            if (singleSampleNoise[index] - singleSampleNoise[index - 1] > 0.000001 || singleSampleNoise[index] - singleSampleNoise[index + 1] > 0.000001) continue;
+            if (smoothedLuminance[index] - smoothedLuminance[index - 1] > 0.000001 || smoothedLuminance[index] - smoothedLuminance[index + 1] > 0.000001) continue;
             // A flat-bottomed dip is counted once, at the middle of its plateau.
-            var centre = FindLocalMinimumCentre(singleSampleNoise, index); if (centre != index) continue;
-            var before = singleSampleNoise.Skip(index - localContextSamples).Take(localContextSamples).Max();
-            var after = singleSampleNoise.Skip(index + 1).Take(localContextSamples).Max();
+            var centre = FindLocalMinimumCentre(smoothedLuminance, index); if (centre != index) continue;
+            var before = smoothedLuminance.Skip(index - localContextSamples).Take(localContextSamples).Max();
+            var after = smoothedLuminance.Skip(index + 1).Take(localContextSamples).Max();
             // Contrast is the shallower rise, so the dip must recover on both sides, not just
             // slope downward.
-            var contrast = Math.Min(before - singleSampleNoise[index], after - singleSampleNoise[index]);
+            var contrast = Math.Min(before - smoothedLuminance[index], after - smoothedLuminance[index]);
             if (contrast >= noiseThreshold) candidates.Add(new RingBoundary(index, contrast));
         }
 
@@ -51,7 +51,7 @@ public sealed class ContrastPeakRingBoundaryDetector : IRingBoundaryDetector
         foreach (var candidate in candidates.OrderByDescending(candidate => candidate.Contrast))
             if (boundaries.All(existing => Math.Abs(existing.DistancePixels - candidate.DistancePixels) >= minimumSpacing)) boundaries.Add(candidate);
 
-        return new RingAnalysis(sample, singleSampleNoise, boundaries.OrderBy(boundary => boundary.DistancePixels).ToArray());
+        return new RingAnalysis(sample, smoothedLuminance, boundaries.OrderBy(boundary => boundary.DistancePixels).ToArray());
     }
 
     private static int FindLocalMinimumCentre(IReadOnlyList<double> values, int index)

@@ -25,14 +25,14 @@ public static class SonificationMixRandomizer
             detailLayers[availableIndexes[random.Next(availableIndexes.Length)]] = true;
         }
 
-        var includeRhythm = random.NextDouble() < 0.75;
         var includeMelody = random.NextDouble() < 0.75;
-        var includePad = random.NextDouble() < 0.8;
+        var includePulse = random.NextDouble() < 0.75;
+        var includeDrone = random.NextDouble() < 0.8;
 
         // Make sure at least one layer is enabled, so a piece is never silent.
-        if (!includeRhythm && !includeMelody && !includePad && !detailLayers.Any(enabled => enabled))
+        if (!includeMelody && !includePulse && !includeDrone && !detailLayers.Any(enabled => enabled))
         {
-            includeRhythm = true;
+            includeMelody = true;
         }
 
         // Upper bounds of Random.Next are exclusive. The tempo is 14..24 times 5, giving
@@ -40,11 +40,11 @@ public static class SonificationMixRandomizer
         // 0.08..0.35.
         return new SonificationMixSettings(
             TempoBpm: random.Next(14, 25) * 5,
-            MelodyEnabled: includeRhythm,
+            MelodyEnabled: includeMelody,
             MelodyLevel: random.Next(70, 91),
-            PulseEnabled: includeMelody,
+            PulseEnabled: includePulse,
             PulseLevel: random.Next(35, 66),
-            DroneEnabled: includePad,
+            DroneEnabled: includeDrone,
             DroneLevel: random.Next(25, 51),
             CircularTextureEnabled: detailLayers[0],
             CircularTextureLevel: random.Next(15, 36),
