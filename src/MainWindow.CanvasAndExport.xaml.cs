@@ -66,11 +66,9 @@ return;
 
 // The endpoint is pinned before the pith moves, so the angle is recomputed towards a fixed
 // endpoint.
-var reference = this.analysisEndpoint ?? this.GetAnalysisEndpoint();
-this.analysisEndpoint = reference;
-var currentPith = e.GetPosition(this.ImageCanvas);
+this.analysisEndpoint ??= this.GetAnalysisEndpoint();
 this.restartCurrentMixAfterAnalysisPathMove |= this.isPlayingCurrentMix;
-this.pith = this.ClampToImage(currentPith);
+this.pith = this.ClampToImage(e.GetPosition(this.ImageCanvas));
 this.UpdateAngleFromAnalysisEndpoint();
 this.Reanalyze("Updated the pith location.");
 }

@@ -197,7 +197,7 @@ public partial class MainWindow
         }
 
         // Matches the 16-step spectrogram pattern: 16 × 0.16 = 2.56 s at the default tempo.
-        return 16 * 0.16 * tempoScale;
+        return RingSpectrogramMapper.TimeSteps * 0.16 * tempoScale;
     }
 
     private void StopCurrentMix()
@@ -527,7 +527,7 @@ public partial class MainWindow
                 AngleSlider.Value,
                 GetAnalysisPathLength(),
                 4.0,
-                5);
+                RadialBandAngles);
             var regeneratedAnalysis = ringBoundaryDetector.Detect(profile);
             // Saved boundaries replace the freshly detected ones, sorted by distance. Only the
             // profile and smoothed luminance are regenerated.

@@ -5,7 +5,7 @@ namespace TreeSong;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record PlaybackMarkerSegment(
+    private sealed record PlaybackMarkerSegment(
         double StartSeconds,
         double EndSeconds,
         double StartDistancePixels,

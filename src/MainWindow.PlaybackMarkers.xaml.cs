@@ -173,20 +173,20 @@ public partial class MainWindow : Window
             .FirstOrDefault(layer => layer.Name == ringSpectrogramMapper.Name);
 
         if (spectrogramLayer is not null
-            && spectrogramLayer.Events.Count > 7
-            && spectrogramLayer.Events.Count % 7 == 0)
+            && spectrogramLayer.Events.Count > RingSpectrogramMapper.PitchBands
+            && spectrogramLayer.Events.Count % RingSpectrogramMapper.PitchBands == 0)
         {
             // Events are grouped in blocks of seven, so the gap between the first two blocks is
             // the step. The guard above ensures a second block, so index 7 exists.
-            var stepSeconds = spectrogramLayer.Events[7].StartSeconds
+            var stepSeconds = spectrogramLayer.Events[RingSpectrogramMapper.PitchBands].StartSeconds
                 - spectrogramLayer.Events[0].StartSeconds;
             // Each block of seven becomes one spoke, and the spokes turn a full circle every 16
             // blocks: block 4 points at 2π·4/16 = π/2, and block 16 wraps back to angle 0.
-            spectrogramPlaybackTimeline = Enumerable.Range(0, spectrogramLayer.Events.Count / 7)
+            spectrogramPlaybackTimeline = Enumerable.Range(0, spectrogramLayer.Events.Count / RingSpectrogramMapper.PitchBands)
                 .Select(time => new SpectrogramPlaybackSegment(
-                    spectrogramLayer.Events[time * 7].StartSeconds,
-                    spectrogramLayer.Events[time * 7].StartSeconds + stepSeconds,
-                    2 * Math.PI * (time % 16) / 16))
+                    spectrogramLayer.Events[time * RingSpectrogramMapper.PitchBands].StartSeconds,
+                    spectrogramLayer.Events[time * RingSpectrogramMapper.PitchBands].StartSeconds + stepSeconds,
+                    2 * Math.PI * (time % RingSpectrogramMapper.TimeSteps) / RingSpectrogramMapper.TimeSteps))
                 .ToArray();
         }
     }
@@ -428,11 +428,11 @@ public partial class MainWindow : Window
         SpectrogramPlaybackCanvas.Children.Add(spoke);
 
         // Seven dots sit at 1/8 through 7/8 of the spoke, one for each event in a block.
-        for (var frequencyStep = 0; frequencyStep < 7; frequencyStep++)
+        for (var frequencyStep = 0; frequencyStep < RingSpectrogramMapper.PitchBands; frequencyStep++)
         {
             var distancePixels = endpointDistance
                 * (frequencyStep + 1)
-                / 8.0;
+                / (RingSpectrogramMapper.PitchBands + 1.0);
             var diameter = 8 * displayScale;
             var marker = new Ellipse
             {

@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             loadedProjectName = Path.GetFileName(saveWindow.ProjectDirectory);
             // Reopening at the next start uses this manifest path, which matches the project.json
             // filter in OpenProject_Click.
-            loadedProjectManifestPath = Path.Combine(saveWindow.ProjectDirectory, "project.json");
+            loadedProjectManifestPath = Path.Combine(saveWindow.ProjectDirectory, ProjectStore.ManifestFileName);
             UpdateTitle();
             StatusText.Text = $"Saved a self-contained project in {saveWindow.ProjectDirectory}.";
         }

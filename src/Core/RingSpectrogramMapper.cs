@@ -17,7 +17,7 @@ public sealed class RingSpectrogramMapper : ISonificationMapper
         for (int time = 0; time < TimeSteps; time++)
         {
             // Sixteen steps sample the full circle at 22.5-degree intervals around the pith.
-            double angle = Math.PI * 2 * time / (double)TimeSteps;
+            double angle = Math.PI * 2 * time / TimeSteps;
 
             // Near radii become low pitches and outer radii become high pitches.
             double sourceRadius = source.WoodRegion.DistanceToBoundary(source.Pith, angle) * 0.9;
