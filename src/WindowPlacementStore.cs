@@ -49,7 +49,7 @@ public sealed class WindowPlacementStore
         }
         catch
         {
-            // Window placement is a convenience only; failing to persist it must not affect patterns.
+            // Window placement is a convenience only; failing to persist it must not affect the program.
         }
     }
 

@@ -6,7 +6,7 @@ public static class SonificationTempo
         SoundLayer layer,
         SonificationSettings settings)
     {
-        // Event times scale inversely with tempo: at a default of 120 BPM, choosing 60 doubles
+        // Event times scale inversely with tempo: at the default of 92 BPM, choosing 46 doubles
         // every start and duration. A zero TempoBpm divides by zero.
         var scale = SonificationSettings.Default.TempoBpm / settings.TempoBpm;
 
